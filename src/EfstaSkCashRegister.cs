@@ -14,6 +14,7 @@ using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
+using Brarovo.Front.Api.EfstaSk.EfstaSkProtocol;
 using Brarovo.Front.Api.EfstaSk.Helpers;
 using Brarovo.Front.Api.EfstaSk.LocalStorage;
 using Brarovo.Front.Api.EfstaSk.Models;
@@ -72,7 +73,7 @@ namespace Brarovo.Front.Api.EfstaSk
                 {
                     Log.Error($"There is stored transaction to payment of order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");
                     var transactionInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<TransactionInfo>(storedTransaction.TransactionInfo);
-                    if (transactionInfo.Result == null || transactionInfo.Result.ResultCode == TransactionResultCode.Success)
+                    if (transactionInfo.Result == null || transactionInfo.Result.ResultCode == ResultCode.OK)
                         if (!string.IsNullOrEmpty(transactionInfo.FiscalNumber) && int.TryParse(transactionInfo.DocumentNumber, out var documentNumber))
                             return GetCashRegisterData(documentNumber, documentNumber);
                     throw new DeviceException($"There is stored transaction to payment of order #{chequeTask.OrderNumber} ({chequeTask.OrderId}).");

@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.EfstaSk
 			});
 		}
 
-		public static void RegisterAudit(EfstaSkProtocol.AuditEvent auditEvent, IUser user, params object[] descriptionParams)
+		public static void RegisterAudit(EfstaSkProtocol.AuditEvent auditEvent, IUser user = null, params object[] descriptionParams)
 		{
 			EfstaSkProtocol.Audit audit = EfstaSkProtocol.Factory.CreateAudit(auditEvent, user, descriptionParams);
 			// While the cache still holds earlier items the new audit is queued behind them
@@ -163,13 +163,13 @@ namespace Brarovo.Front.Api.EfstaSk
 		}
 
 		/// <summary>
-		/// Any result code other than NoError is logged and thrown as DeviceException, with the
-		/// service's user message or a generic text. A NoError result that still carries messages
+		/// Any result code other than OK is logged and thrown as DeviceException, with the
+		/// service's user message or a generic text. An OK result that still carries messages
 		/// is only logged as a warning.
 		/// </summary>
 		public static void CheckError(EfstaSkProtocol.Result result)
 		{
-			bool flag = result.ResultCode != EfstaSkProtocol.ResultCode.NoError;
+			bool flag = result.ResultCode != EfstaSkProtocol.ResultCode.OK;
 			if (flag)
 			{
 				Log.Error(string.Concat(new string[]
