@@ -1,4 +1,7 @@
+using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Brarovo.Front.Api.EfstaSk;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.EfstaSk.EfstaSkProtocol;
@@ -32,6 +35,8 @@ namespace EfstaSk.Tests
         [Fact]
         public void UserLogonAndLogoffAreAudited()
         {
+            Thread.Sleep(1000);
+            var before = DateTime.Now.AddSeconds(-1);
             var mark = Mark;
 
             EfstaSkService.RegisterAudit(AuditEvent.UserLogon, Cashier, Cashier.Name);
@@ -41,6 +46,7 @@ namespace EfstaSk.Tests
             Assert.Equal(new[] { 80, 40 }, AuditsSince(mark));
             Assert.Equal(("7", "Anna", "User Anna Logged In"), ((string)logon["Opr"], (string)logon["OprN"], (string)logon["Dsc"]));
             Assert.Equal("User Anna Logged Out", (string)LastAudit["Dsc"]);
+            Assert.True(DateTime.Parse((string)logon["D"], CultureInfo.InvariantCulture) > before);
         }
 
         [Fact]

@@ -53,7 +53,10 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
 
         public string Description { get; }
 
-        public string DateTime { get; }
+        /// <summary>
+        /// The time of the moment the audit is made from this event.
+        /// </summary>
+        public string DateTime => System.DateTime.Now.ToSortableString();
 
         /// <summary>
         /// Title and description must not be null, since they become the Title and Dsc fields of
@@ -64,9 +67,6 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
             Code = code;
             Title = title ?? throw new ArgumentNullException(nameof(title));
             Description = description ?? throw new ArgumentNullException(nameof(description));
-            // The timestamp is taken once, when the static fields are initialized, and not when
-            // the event is sent, so every use of one instance carries that same time.
-            DateTime = System.DateTime.Now.ToSortableString();
         }
 
         public static readonly AuditEvent PluginStarted =

@@ -229,25 +229,25 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
                 TaxGroup = GetTaxGroup(product)
             };
 
-            var discountSum = sale.DiscountSum;
-            var increase = sale.IncreaseSum;
+            var discountSum = sale.DiscountSum ?? 0;
+            var increase = sale.IncreaseSum ?? 0;
+            var cost = (sale.Price * sale.Amount) ?? 0;
 
-            // A null sum is not equal to 0, so this branch runs and .Value then throws; only an
-            // explicit zero skips the line.
+            // A missing sum counts as zero, and a zero sum adds no line.
             if (discountSum != 0)
             {
-                yield return CreateDiscountLine(lineIndex, discountSum.Value, sale.DiscountSum.Value);
+                yield return CreateDiscountLine(lineIndex, discountSum, cost);
             }
 
             if (increase != 0)
             {
-                yield return CreateDiscountLine(lineIndex, increase.Value, sale.IncreaseSum.Value);
+                yield return CreateDiscountLine(lineIndex, increase, cost);
             }
         }
 
         /// <summary>
         /// A positive sum is labelled a discount and sent as a negative amount; the percent is
-        /// taken against the sum itself, so it is always -100 whenever the two arguments match.
+        /// taken against the line's cost, e.g. 1.00 off 10.00 gives -10.00.
         /// </summary>
         private static PositionLine CreateDiscountLine(int lineIndex, decimal discountSum, decimal orderEntryCost)
         {
