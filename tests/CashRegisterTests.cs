@@ -77,8 +77,8 @@ namespace EfstaSk.Tests
 
             var result = register.DoCheque(sale, null, NewContext());
 
-            var answer = EfrService.Received().Skip(mark).Single(r => r.Path == "/register").Body["RootTransactionC"]["ESR"];
-            Assert.Equal("8.60", (string)answer["T"]);
+            var sent = EfrService.Received().Skip(mark).Single(r => r.Path == "/register").Body["RootTransactionC"]["ESR"];
+            Assert.Equal("8.60", (string)sent["T"]);
             var receipt = PrintedCells();
             Assert.Same(BillPrinter, Host.Printed.Last().printer);
             Assert.Contains("|Beer|2.000 X|2.50|5.00|A|Soup|1.000 X|4.00|4.00|B| Discount||-10.00%|-0.40||", receipt);
