@@ -85,6 +85,7 @@ namespace EfstaSk.Tests
             Assert.Equal(CachedOperationType.Configuration, storage.TryGetFirstCachedOperation().OperationType);
             Assert.Equal(new[] { 70, 120, 123 }, AuditsSince(mark));
             EfstaSkPlugin.CacheService.Dispose();
+            Thread.Sleep(500); // a resend under way ends on the refused configuration still first
             for (var item = storage.TryGetFirstCachedOperation(); item != null; item = storage.TryGetFirstCachedOperation())
                 storage.RemoveCachedOperation(item.Index);
             EfstaSkPlugin.CacheService = new CacheService();

@@ -114,8 +114,7 @@ namespace Brarovo.Front.Api.Data.Device.Settings
 
     public enum DeviceNumberSettingKind
     {
-        Integer,
-        Decimal
+        Integer
     }
 
     public sealed class DeviceNumberSetting : DeviceSetting
