@@ -84,7 +84,8 @@ namespace EfstaSk.Tests
             Assert.Contains("|Beer|2.000 X|2.50|5.00|A|Soup|1.000 X|4.00|4.00|B| Discount||-10.00%|-0.40||", receipt);
             Assert.Contains("|CELKOM (€)|8.60|Total without tax (€)|7.44|Total discount (€)|0.40|Cash|8.60|", receipt);
             Assert.Contains("|A|20%|4.17|0.83|5.00||B|10%|3.27|0.33|3.60||", receipt);
-            Assert.Contains($" DN={result.DocumentNumber} FN=", Journal.Last());
+            var saleLine = Journal.Last();
+            Assert.Contains($" DN={result.DocumentNumber} FN=", saleLine);
             Assert.Equal((before.CashSum + 8.60m, before.TotalIncomeSum + 8.60m), (result.CashSum, result.TotalIncomeSum));
             Assert.NotNull(EfstaSkPlugin.DataStorage.TryGetPaymentTransaction(sale.OrderId));
 
@@ -96,6 +97,7 @@ namespace EfstaSk.Tests
 
             var voided = Since(mark, "/register/void").Single()["RootTransactionC"]["ESR"];
             Assert.Equal(("Spilled", true), ((string)voided["Rsn"], (bool)voided["Void"]));
+            Assert.Contains($" FN={voided["RFN"]} ", saleLine);
             Assert.Null(EfstaSkPlugin.DataStorage.TryGetPaymentTransaction(sale.OrderId));
             Assert.Equal(before.TotalIncomeSum, refund.TotalIncomeSum);
             Assert.Contains("|CELKOM (€)|-8.60|Total without tax (€)|-7.44|Total discount (€)|-0.40|Cash|-8.60|", PrintedCells());
