@@ -135,7 +135,7 @@ namespace EfstaSk.Tests
             var order = new Order
             {
                 Number = ++orderNumber,
-                ResultSum = sales.Sum(s => s.Price.Value * s.Amount.Value - (s.DiscountSum ?? 0)),
+                ResultSum = Total(sales),
                 Tables = new[] { Table },
                 Payments = payments
             };
@@ -153,7 +153,9 @@ namespace EfstaSk.Tests
         }
 
         public static ChequeTask Sale(params ChequeSale[] sales) =>
-            Sale(new[] { new PaymentItem { Type = Cash, Sum = sales.Sum(s => s.Price.Value * s.Amount.Value - (s.DiscountSum ?? 0)) } }, sales);
+            Sale(new[] { new PaymentItem { Type = Cash, Sum = Total(sales) } }, sales);
+
+        private static decimal Total(ChequeSale[] sales) => sales.Sum(s => s.Price.Value * s.Amount.Value - (s.DiscountSum ?? 0));
 
         public static ChequeSale Line(Product product, decimal price, decimal amount = 1, decimal? discount = null) =>
             new ChequeSale { ProductId = product.Id, Name = product.Name, Price = price, Amount = amount, DiscountSum = discount };
