@@ -66,7 +66,7 @@ namespace EfstaSk.Tests
                 LegalAddressDetailed = new Address { Country = "SK", City = "Bratislava", ZipCode = "81101" },
                 TaxId = "SK2020123456",
                 AccountingReasonCode = "56101",
-                DepartmentCode = "BA 01",
+                DepartmentCode = "BA-01",
                 RegistrationNumber = "47123456"
             };
             Host.CurrentTerminal = new Terminal { Name = "POS 1", TerminalGroup = new TerminalsGroup() };

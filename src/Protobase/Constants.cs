@@ -4,8 +4,9 @@ namespace Brarovo.Front.Api.EfstaSk.Protobase
     {
         /// <summary>
         /// Stripped from the department code and the terminal name to make TL and TT, which the EFR
-        /// joins with '_' into a configuration name and puts into a URL.
+        /// joins with '_' into a configuration name and puts into a URL; '-' and ' ' among them, as
+        /// RestaurantHelpers.TransactionLocation gives ("A-1 2" becomes "A12").
         /// </summary>
-        public const string Separators = " _/\\?&#";
+        public const string Separators = " -_/\\?&#";
     }
 }
