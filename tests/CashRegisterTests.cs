@@ -101,6 +101,13 @@ namespace EfstaSk.Tests
             Assert.Null(EfstaSkPlugin.DataStorage.TryGetPaymentTransaction(sale.OrderId));
             Assert.Equal(before.TotalIncomeSum, refund.TotalIncomeSum);
             Assert.Contains("|CELKOM (€)|-8.60|Total without tax (€)|-7.44|Total discount (€)|-0.40|Cash|-8.60|", PrintedCells());
+
+            var increased = register.DoCheque(Sale(Line(Soup, 7.90m, 2, increase: 1.20m)), null, NewContext());
+
+            var increase = Since(mark).Last()["RootTransactionC"]["ESR"]["PosA"].Last;
+            Assert.Equal(("Increase", "1.20", "7.59"), ((string)increase["Dsc"], (string)increase["Amt"], (string)increase["Prc"]));
+            Assert.Contains($" DN={increased.DocumentNumber} ", Journal.Last());
+            Assert.Contains("|Total increase (€)|1.20|", PrintedCells());
         }
     
         [Fact]

@@ -155,10 +155,10 @@ namespace EfstaSk.Tests
         public static ChequeTask Sale(params ChequeSale[] sales) =>
             Sale(new[] { new PaymentItem { Type = Cash, Sum = Total(sales) } }, sales);
 
-        private static decimal Total(ChequeSale[] sales) => sales.Sum(s => s.Price.Value * s.Amount.Value - (s.DiscountSum ?? 0));
+        private static decimal Total(ChequeSale[] sales) => sales.Sum(s => s.Price.Value * s.Amount.Value - (s.DiscountSum ?? 0) + (s.IncreaseSum ?? 0));
 
-        public static ChequeSale Line(Product product, decimal price, decimal amount = 1, decimal? discount = null) =>
-            new ChequeSale { ProductId = product.Id, Name = product.Name, Price = price, Amount = amount, DiscountSum = discount };
+        public static ChequeSale Line(Product product, decimal price, decimal amount = 1, decimal? discount = null, decimal? increase = null) =>
+            new ChequeSale { ProductId = product.Id, Name = product.Name, Price = price, Amount = amount, DiscountSum = discount, IncreaseSum = increase };
 
         public static ChequeTask Refund(ChequeTask sale) => new ChequeTask
         {

@@ -233,7 +233,8 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
             var increase = sale.IncreaseSum ?? 0;
             var cost = (sale.Price * sale.Amount) ?? 0;
 
-            // A missing sum counts as zero, and a zero sum adds no line.
+            // A missing sum counts as zero, and a zero sum adds no line. The increase goes in
+            // negated, so it is labelled an increase and sent as a positive amount.
             if (discountSum != 0)
             {
                 yield return CreateDiscountLine(lineIndex, discountSum, cost);
@@ -241,7 +242,7 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
 
             if (increase != 0)
             {
-                yield return CreateDiscountLine(lineIndex, increase, cost);
+                yield return CreateDiscountLine(lineIndex, -increase, cost);
             }
         }
 
