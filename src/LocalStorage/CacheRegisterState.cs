@@ -14,10 +14,10 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
         /// <summary>
         /// Cash in the drawer at the end of the last stored operation of the session.
         /// </summary>
-        [Column(Name = "Cache", DbType = "Numeric NOT NULL", CanBeNull = false)]
+        [Column(Name = "Cache", DbType = "Numeric(18,4) NOT NULL", CanBeNull = false)]
         public decimal Cache { get; set; }
 
-        [Column(Name = "TotalIncome", DbType = "Numeric NOT NULL", CanBeNull = false)]
+        [Column(Name = "TotalIncome", DbType = "Numeric(18,4) NOT NULL", CanBeNull = false)]
         public decimal TotalIncome { get; set; }
     }
 }

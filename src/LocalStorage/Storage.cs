@@ -58,8 +58,8 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
                 {
                     context.ExecuteCommand(@"CREATE TABLE [CacheRegisterState] (
                         	Session INT PRIMARY KEY NOT NULL,
-	                        Cache NUMERIC NOT NULL,
-	                        TotalIncome NUMERIC NOT NULL
+	                        Cache NUMERIC(18, 4) NOT NULL,
+	                        TotalIncome NUMERIC(18, 4) NOT NULL
                         );");
                 }
             }
