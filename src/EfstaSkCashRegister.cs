@@ -340,7 +340,7 @@ namespace Brarovo.Front.Api.EfstaSk
             ICafeSession visibleSession;
             ICashRegisterInfo visibleCashRegister;
             // With no session given, the session is looked up through the device id in the
-            // settings. That id must have a value.
+            // settings. That id must have a value; the lookup may find no open session.
             if (cafeSession == null)
             {
                 visibleCashRegister = PluginContext.Operations.GetCashRegisterInfoById(this.settings.DeviceId.Value);
@@ -370,7 +370,7 @@ namespace Brarovo.Front.Api.EfstaSk
             EfstaSkService.CheckError(transaction.TraC.Result);
 
             EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.CafeSessionClosed, cashier,
-                visibleSession.Number, visibleSession.OpenTime.ToCustomString());
+                visibleSession?.Number, visibleSession?.OpenTime.ToCustomString());
 
             PrintDocument(PluginContext.Operations.GetReportPrinter(), document, cashier);
             return GetCashRegisterData();

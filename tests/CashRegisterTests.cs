@@ -228,11 +228,15 @@ namespace EfstaSk.Tests
 
             register.DoZReport(Session, new ZReportTask(), Cashier, null);
             var result = register.DoZReport(null, new ZReportTask(), Cashier, null);
+            var audit = LastAudit;
+            Host.CafeSessions.Clear();
+            try { register.DoZReport(null, new ZReportTask(), Cashier, null); }
+            finally { Host.CafeSessions.Add(Session); }
 
             Assert.Equal("Z_REPORT", Host.Printed.Last().document.Markup.Element("center").Value);
-            Assert.Equal(new[] { 170, 170 }, AuditsSince(mark));
-            Assert.Equal($"Cash shift closure #1 opened at {Session.OpenTime:dd-MM-yyyy HH:mm:ss}", (string)LastAudit["Dsc"]);
-            Assert.Equal(2, Journal.Count(l => l.Contains("NFS=Z -> OK")));
+            Assert.Equal(new[] { 170, 170, 170 }, AuditsSince(mark));
+            Assert.Equal($"Cash shift closure #1 opened at {Session.OpenTime:dd-MM-yyyy HH:mm:ss}", (string)audit["Dsc"]);
+            Assert.Equal(3, Journal.Count(l => l.Contains("NFS=Z -> OK")));
             Assert.Equal(Session.Number, result.SessionNumber);
         }
 
