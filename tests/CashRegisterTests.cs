@@ -6,7 +6,9 @@ using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.EfstaSk;
+using Brarovo.Front.Api.EfstaSk.EfstaSkProtocol;
 using Brarovo.Front.Api.EfstaSk.Helpers;
 using Brarovo.Front.Api.EfstaSk.Resources;
 using Brarovo.Front.Api.Exceptions;
@@ -119,6 +121,8 @@ namespace EfstaSk.Tests
 
             var refusal = Assert.Throws<DeviceException>(() => register.DoCheque(unpaid, null, NewContext()));
             Assert.EndsWith("-> NO: " + refusal.Message, Journal.Last());
+            var listed = JsonHelper.DeserializeFromJson<Result>("{\"RC\":\"BAD\",\"ErrorCode\":[\"E1\",\"E2\"],\"UserMessage\":\"Bad\"}");
+            Assert.Equal(("E1, E2", "Bad"), (listed.ErrorCodeStr, Assert.Throws<DeviceException>(() => EfstaSkService.CheckError(listed)).Message));
             Assert.Throws<InvalidOperationException>(() => register.DoCheque(Sale(Line(Tea, 1.20m)), null, NewContext()));
             Session.OpenTime = DateTime.Now.AddHours(-25);
             Assert.Contains("24 hours", Assert.Throws<DeviceException>(() => register.DoCheque(Sale(Line(Beer, 2.50m)), null, NewContext())).Message);

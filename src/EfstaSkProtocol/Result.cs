@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
         public ResultCode ResultCode { get; set; }
 
         [JsonProperty("ErrorCode")]
-        public JValue ErrorCode { get; set; }
+        public JToken ErrorCode { get; set; }
 
         /// <summary>
         /// Joins error codes with commas for display, and returns null when no code was sent.
@@ -20,9 +20,8 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
             get
             {
                 if (ErrorCode == null) return null;
-                // HasValues is false for every JValue, so the else branch always runs, and a JSON
-                // array would not bind to JValue at all.
-                if (ErrorCode.HasValues)
+                // The service sends either one code or a JSON array of codes.
+                if (ErrorCode is JArray)
                 {
                     return string.Join(", ", ErrorCode.ToObject<List<string>>());
                 }
