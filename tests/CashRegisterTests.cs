@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Brarovo.Front.Api;
@@ -103,6 +104,15 @@ namespace EfstaSk.Tests
             Assert.Null(EfstaSkPlugin.DataStorage.TryGetPaymentTransaction(sale.OrderId));
             Assert.Equal(before.TotalIncomeSum, refund.TotalIncomeSum);
             Assert.Contains("|CELKOM (€)|-8.60|Total without tax (€)|-7.44|Total discount (€)|-0.40|Cash|-8.60|", PrintedCells());
+
+            CultureInfo.CurrentCulture = Host.TerminalSettings.Culture;
+            var order = PluginContext.Operations.GetOrderById(sale.OrderId);
+            var cheque = Factory.CreateOrderCheque(order, sale).SimpleReceipt;
+            Assert.Equal(new[] { "A 5.00 0.83", "B 4.00 0.36", "B -0.40 -0.04" }, cheque.TaxArray.Select(t => $"{t.TaxGroup} {t.IncludingTaxAmount} {t.TaxAmount}"));
+            Host.OrderExternalData[(sale.OrderId, "fiscal")] = "{\"FN\":\"X/1\"}";
+            var refundBill = Factory.CreateRefundBill(order, "fiscal", sale).SimpleReceipt;
+            Assert.Equal(new[] { "-5.00 -2.000", "-4.00 -1.000", "0.40 " }, refundBill.Positions.Select(p => p.Amount + " " + p.Quantity));
+            Assert.Equal(("8.60", "-8.60"), (cheque.Payments.Single().Amount, refundBill.Payments.Single().Amount));
 
             var increased = register.DoCheque(Sale(Line(Soup, 7.90m, 2, increase: 1.20m)), null, NewContext());
 

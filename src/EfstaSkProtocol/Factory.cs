@@ -302,14 +302,14 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
             var transaction = GetBillPrototype(order, billTask);
 
             // Unlike CreateOrderTransaction, this keeps every payment, whatever its status, with
-            // no change deduction, and formats sums with ToString instead of ToMoneyString.
+            // no change deduction.
             transaction.SimpleReceipt.Payments = order.Payments.Select(p => new Payment()
             {
-                Amount = p.Sum.ToString(),
+                Amount = p.Sum.ToMoneyString(),
                 Description = p.Type.Name
             }).ToList();
-            // The tax array is built per position, so discount lines, which carry no price or
-            // quantity, reach decimal.Parse with null.
+            // The tax array is built per position; a discount line is taxed in its sale line's
+            // group.
             transaction.SimpleReceipt.TaxArray = GetTaxArray(transaction.SimpleReceipt.Positions);
 
             return transaction;
@@ -324,13 +324,12 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
             var fisData = JsonConvert.DeserializeObject<FiscalData>(strOrderCreationINfo);
             var positions = GetPositionLines(billTask);
 
-            // Signs are prefixed textually, so a value that is already negative becomes a double
-            // minus.
+            // Each amount and quantity changes sign, so a negative discount line turns positive.
             positions.ForEach(p =>
             {
-                p.Amount = "-" + p.Amount;
+                p.Amount = (-p.Amount?.FromMoneyStringToDecimal())?.ToMoneyString();
                 p.RefFiscalNumber = fisData.FiscalNumber;
-                p.Quantity = "-" + p.Quantity;
+                p.Quantity = (-p.Quantity?.FromMoneyStringToDecimal())?.ToQuantityString();
             });
 
             var transaction = new Transaction()
@@ -340,7 +339,7 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
                     Positions = positions,
                     Payments = order.Payments.Select(p => new Payment()
                     {
-                        Amount = (-p.Sum).ToString(),
+                        Amount = (-p.Sum).ToMoneyString(),
                         Description = p.Type.Name
                     }).ToList()
                 }
@@ -391,17 +390,17 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
 
         /// <summary>
         /// Tax is backed out of a gross amount: at 20 % on 12.00, tax is 20*12/120 = 2.00 and net
-        /// is 10.00. A tax group missing from the defaults makes taxItem null.
+        /// is 10.00. A tax group missing from the defaults throws.
         /// </summary>
         private static List<Tax> GetTaxArray(List<PositionLine> positions)
         {
             return positions
                 .Select(i =>
                 {
-                    var taxItem = SettingsHelpers.DefaultTaxItems.FirstOrDefault(t => t.TaxId == i.TaxGroup);
-                    // decimal.Parse uses the current culture, so it depends on how ToMoneyString
-                    // and ToQuantityString format the decimal separator.
-                    var totalAmount = decimal.Parse(i.Price) * decimal.Parse(i.Quantity);
+                    var taxGroup = i.TaxGroup ?? positions.First(p => p.PositionNumber == i.PositionNumber).TaxGroup;
+                    var taxItem = SettingsHelpers.DefaultTaxItems.FirstOrDefault(t => t.TaxId == taxGroup) ??
+                                  throw new InvalidOperationException(EfstaSkResources.InvalidTaxConfig);
+                    var totalAmount = i.Amount.FromMoneyStringToDecimal();
                     var taxAmount = taxItem.TaxPercent * totalAmount / (100 + taxItem.TaxPercent);
 
                     return new Tax()
@@ -410,7 +409,7 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
                         TaxAmount = taxAmount.ToMoneyString(),
                         ExcludingTaxAmount = (totalAmount - taxAmount).ToMoneyString(),
                         IncludingTaxAmount = totalAmount.ToMoneyString(),
-                        TaxGroup = i.TaxGroup
+                        TaxGroup = taxGroup
                     };
                 })
                 .ToList();
