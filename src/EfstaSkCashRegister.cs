@@ -29,9 +29,10 @@ namespace Brarovo.Front.Api.EfstaSk
         private CashRegisterSettings settings;
         private readonly IDisposable resources;
         /// <summary>
-        /// The plug-in user signs in with this pin through GetCredentials.
+        /// The plug-in user signs in with this pin through GetCredentials; it is read from the
+        /// plug-in's settings.
         /// </summary>
-        public const string PluginPin = "12344321"; // Дефолтный пин для пользователя плагина.
+        public static string PluginPin => EfstaSkCfg.Default.PluginPin; // Пин для пользователя плагина из настроек.
         private static readonly TimeSpan MaxCafeSessionDuration = TimeSpan.FromDays(1);
 
         public CashRegisterResult DoCheque(ChequeTask chequeTask, IViewManager viewManager, IOperationDataContext context)

@@ -290,6 +290,11 @@ namespace EfstaSk.Tests
         public void ThePluginUserSignsInWithThePluginsPin()
         {
             Assert.Same(PluginUser, EfstaSkCashRegister.GetCredentials(PluginContext.Operations).User);
+            var siteUser = new User { Name = "Site", Code = "98", Pin = "24680" };
+            Host.Users.Add(siteUser);
+            EfstaSkCfg.Default["PluginPin"] = siteUser.Pin;
+            try { Assert.Same(siteUser, EfstaSkCashRegister.GetCredentials(PluginContext.Operations).User); }
+            finally { EfstaSkCfg.Default.Reload(); }
         }
     }
 }

@@ -5,7 +5,8 @@ namespace Brarovo.Front.Api.EfstaSk.Resources
 {
     /// <summary>
     /// The plug-in's settings; the defaults below apply unless the application's configuration
-    /// file overrides them. TaxCategory lists the fiscal register's tax rates as "NAME-percent".
+    /// file overrides them. TaxCategory lists the fiscal register's tax rates as "NAME-percent";
+    /// PluginPin is the plug-in user's pin.
     /// </summary>
     internal sealed class EfstaSkCfg : ApplicationSettingsBase
     {
@@ -22,5 +23,9 @@ namespace Brarovo.Front.Api.EfstaSk.Resources
         [ApplicationScopedSetting]
         [DefaultSettingValue("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">\r\n  <string>A-20</string>\r\n  <string>B-10</string>\r\n</ArrayOfString>")]
         public StringCollection TaxCategory => (StringCollection)this[nameof(TaxCategory)];
+
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("12344321")]
+        public string PluginPin => (string)this[nameof(PluginPin)];
     }
 }
