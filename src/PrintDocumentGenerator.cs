@@ -153,7 +153,7 @@ namespace Brarovo.Front.Api.EfstaSk
                         // Any position type other than Pos, Mod or Lin stops the whole printout
                         // with an exception; because the elements are generated lazily, it
                         // surfaces when the document markup is enumerated.
-                        throw new NotSupportedException("Unsupported PositionLine: " + sale.GetType().Name + ".");
+                        throw new NotSupportedException("Unsupported PositionLine: " + sale.Type + ".");
                 }
             }
         }

@@ -75,9 +75,8 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
                     throw new ArgumentNullException("SellerTaxData", "TaxId and RegistrationNumber not set");
                 }
 
-                // An empty but non-null TaxId wins over the registration number here, because ??
-                // checks only for null.
-                SellerId = restaurant.TaxId ?? restaurant.RegistrationNumber;
+                // An empty TaxId gives way to the registration number.
+                SellerId = string.IsNullOrEmpty(restaurant.TaxId) ? restaurant.RegistrationNumber : restaurant.TaxId;
                 SellerIdType = SellerIdType.DIC;
             }
         }

@@ -17,9 +17,23 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
 
         private Table<CacheRegisterState> CacheRegisterStates => GetTable<CacheRegisterState>();
 
+        private readonly SqlCeConnection connection;
+
         public StorageDataContext(SqlCeConnection fileOrServerOrConnection)
             : base(fileOrServerOrConnection)
         {
+            connection = fileOrServerOrConnection;
+        }
+
+        /// <summary>
+        /// The base context leaves a connection handed to it to its owner; this context is handed
+        /// a new connection of its own, so it disposes it.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing)
+                connection.Dispose();
         }
 
         /// <summary>
