@@ -20,19 +20,17 @@ namespace Brarovo.Front.Api.EfstaSk
 	{
 		private static Uri GetFullUrl(string pathValue)
 		{
-			UriBuilder uriBuilder = new UriBuilder(Uri.UriSchemeHttp, ConfigService.Config.Host, ConfigService.Config.Port, pathValue);
-			return uriBuilder.Uri;
+			return new UriBuilder(Uri.UriSchemeHttp, ConfigService.Config.Host, ConfigService.Config.Port, pathValue).Uri;
 		}
 
 		private static Uri GetFullUrl(string pathValue, string extraValue)
 		{
-			UriBuilder uriBuilder = new UriBuilder(Uri.UriSchemeHttp, ConfigService.Config.Host, ConfigService.Config.Port, pathValue, extraValue);
-			return uriBuilder.Uri;
+			return new UriBuilder(Uri.UriSchemeHttp, ConfigService.Config.Host, ConfigService.Config.Port, pathValue, extraValue).Uri;
 		}
 
 		public static EfstaSkProtocol.RootTransactionCompletion Register(EfstaSkProtocol.Transaction tra)
 		{
-			return EfstaSkService.Register<EfstaSkProtocol.RootTransactionCompletion>(new
+			return Register<EfstaSkProtocol.RootTransactionCompletion>(new
 			{
 				RootTransactionC = tra
 			});
@@ -43,25 +41,18 @@ namespace Brarovo.Front.Api.EfstaSk
 			EfstaSkProtocol.Audit audit = EfstaSkProtocol.Factory.CreateAudit(auditEvent, user, descriptionParams);
 			// While the cache still holds earlier items the new audit is queued behind them
 			// instead of being sent, which keeps the order of audits.
-			bool flag = EfstaSkPlugin.CacheService.CacheIfNotEmpty(audit);
-			if (!flag)
+			if (!EfstaSkPlugin.CacheService.CacheIfNotEmpty(audit))
 			{
 				try
 				{
-					EfstaSkService.CheckError(EfstaSkService.Register<EfstaSkProtocol.RootAuditCompletion>(new
+					CheckError(Register<EfstaSkProtocol.RootAuditCompletion>(new
 					{
 						RootAuditC = audit
 					}).AuditC.Result);
 				}
 				catch (Exception ex)
 				{
-					Log.Error(string.Concat(new string[]
-					{
-						"Couldn't send audit. ",
-						ex.GetType().FullName,
-						": ",
-						ex.Message
-					}));
+					Log.Error("Couldn't send audit. " + ex.GetType().FullName + ": " + ex.Message);
 					// Any failure, including an error result from CheckError, caches the audit
 					// instead of throwing to the caller.
 					EfstaSkPlugin.CacheService.CacheAndDelayIfEmpty(audit);
@@ -75,7 +66,7 @@ namespace Brarovo.Front.Api.EfstaSk
 		/// </summary>
 		public static EfstaSkProtocol.RootAuditCompletion ResendAudit(EfstaSkProtocol.Audit audit)
 		{
-			return EfstaSkService.Register<EfstaSkProtocol.RootAuditCompletion>(new
+			return Register<EfstaSkProtocol.RootAuditCompletion>(new
 			{
 				RootAuditC = audit
 			});
@@ -83,15 +74,15 @@ namespace Brarovo.Front.Api.EfstaSk
 
 		private static TResponse Register<TResponse>(object requestDto)
 		{
-			return EfstaSkService.Call<TResponse>(requestDto, EfstaSkService.GetFullUrl("register"), "POST", "Register", null, true);
+			return Call<TResponse>(requestDto, GetFullUrl("register"));
 		}
 
 		public static EfstaSkProtocol.RootTransactionCompletion RegisterVoid(EfstaSkProtocol.Transaction tra)
 		{
-			return EfstaSkService.Call<EfstaSkProtocol.RootTransactionCompletion>(new
+			return Call<EfstaSkProtocol.RootTransactionCompletion>(new
 			{
 				RootTransactionC = tra
-			}, EfstaSkService.GetFullUrl("register/void"), "POST", "RegisterVoid", null, true);
+			}, GetFullUrl("register/void"));
 		}
 
 		public static void Configure()
@@ -99,25 +90,18 @@ namespace Brarovo.Front.Api.EfstaSk
 			EfstaSkProtocol.Configuration configuration = EfstaSkProtocol.Factory.CreateConfiguration();
 			// Same rule as for audits: the new configuration is queued while older items wait in
 			// the cache.
-			bool flag = EfstaSkPlugin.CacheService.CacheIfNotEmpty(configuration);
-			if (!flag)
+			if (!EfstaSkPlugin.CacheService.CacheIfNotEmpty(configuration))
 			{
 				try
 				{
-					EfstaSkService.CheckError(EfstaSkService.Call<EfstaSkProtocol.ConfigurationCompletion>(new
+					CheckError(Call<EfstaSkProtocol.ConfigurationCompletion>(new
 					{
 						RootCfgC = configuration
-					}, EfstaSkService.GetEfrCfgUrl(configuration, true), "POST", "Configure", null, true).Result);
+					}, GetEfrCfgUrl(configuration, true)).Result);
 				}
 				catch (Exception ex)
 				{
-					Log.Error(string.Concat(new string[]
-					{
-						"Couldn't send cfg. ",
-						ex.GetType().FullName,
-						": ",
-						ex.Message
-					}));
+					Log.Error("Couldn't send cfg. " + ex.GetType().FullName + ": " + ex.Message);
 					EfstaSkPlugin.CacheService.CacheAndDelayIfEmpty(configuration);
 				}
 			}
@@ -128,10 +112,10 @@ namespace Brarovo.Front.Api.EfstaSk
 		/// </summary>
 		public static EfstaSkProtocol.ConfigurationCompletion Reconfigure(EfstaSkProtocol.Configuration cfg)
 		{
-			return EfstaSkService.Call<EfstaSkProtocol.ConfigurationCompletion>(new
+			return Call<EfstaSkProtocol.ConfigurationCompletion>(new
 			{
 				RootCfgC = cfg
-			}, EfstaSkService.GetEfrCfgUrl(cfg, false), "POST", "Reconfigure", null, true);
+			}, GetEfrCfgUrl(cfg, false));
 		}
 
 		/// <summary>
@@ -141,25 +125,22 @@ namespace Brarovo.Front.Api.EfstaSk
 		/// </summary>
 		private static Uri GetEfrCfgUrl(EfstaSkProtocol.Configuration cfg, bool logFullInfo = true)
 		{
-			EfstaSkProtocol.ConfigurationCompletion configurationCompletion = EfstaSkService.Call<EfstaSkProtocol.ConfigurationCompletion>(null, EfstaSkService.GetFullUrl("cfg", "?RN=def"), "GET", "GetEfrCfgUrl", new int?(2000), logFullInfo);
-			bool flag = !configurationCompletion.RN_TT;
-			Uri fullUrl;
-			if (flag)
+			EfstaSkProtocol.ConfigurationCompletion configurationCompletion = Call<EfstaSkProtocol.ConfigurationCompletion>(null, GetFullUrl("cfg", "?RN=def"), "GET", timeout: 2000, logFullInfo: logFullInfo);
+			if (!configurationCompletion.RN_TT)
 			{
-				fullUrl = EfstaSkService.GetFullUrl("cfg", "?RN=def");
+				return GetFullUrl("cfg", "?RN=def");
 			}
 			else
 			{
-				fullUrl = EfstaSkService.GetFullUrl("cfg", "?RN=" + cfg.Store.TransactionLocation + "_" + cfg.Terminal.TransactionTerminal);
+				return GetFullUrl("cfg", "?RN=" + cfg.Store.TransactionLocation + "_" + cfg.Terminal.TransactionTerminal);
 			}
-			return fullUrl;
 		}
 
 		public static EfstaSkProtocol.EfrState GetEfrState(bool logFullInfo = true)
 		{
 			// Uses a 2000 ms timeout so a status check fails fast when the service is not
 			// reachable.
-			return EfstaSkService.Call<EfstaSkProtocol.EfrState>(null, EfstaSkService.GetFullUrl("state"), "GET", "GetEfrState", new int?(2000), logFullInfo);
+			return Call<EfstaSkProtocol.EfrState>(null, GetFullUrl("state"), "GET", timeout: 2000, logFullInfo: logFullInfo);
 		}
 
 		/// <summary>
@@ -169,46 +150,24 @@ namespace Brarovo.Front.Api.EfstaSk
 		/// </summary>
 		public static void CheckError(EfstaSkProtocol.Result result)
 		{
-			bool flag = result.ResultCode != EfstaSkProtocol.ResultCode.OK;
-			if (flag)
+			if (result.ResultCode != EfstaSkProtocol.ResultCode.OK)
 			{
-				Log.Error(string.Concat(new string[]
-				{
-					"Error occured.",
-					Environment.NewLine,
-					string.Format("  ResultCode: {0}{1}", result.ResultCode, Environment.NewLine),
-					"  ErrorCode: ",
-					result.ErrorCodeStr,
-					Environment.NewLine,
-					"  UserMessage: ",
-					result.UserMessage,
-					Environment.NewLine,
-					"  DebugMessage:",
-					Environment.NewLine,
-					"    ",
-					string.Join<string>(Environment.NewLine + "    ", result.DebugMessage ?? new List<string>())
-				}));
-				throw new DeviceException(result.UserMessage ?? EfstaSkResources.EfrDataExchangeError, Array.Empty<object>());
+				Log.Error("Error occured." + Environment.NewLine +
+					$"  ResultCode: {result.ResultCode}{Environment.NewLine}" +
+					"  ErrorCode: " + result.ErrorCodeStr + Environment.NewLine +
+					"  UserMessage: " + result.UserMessage + Environment.NewLine +
+					"  DebugMessage:" + Environment.NewLine +
+					"    " + string.Join(Environment.NewLine + "    ", result.DebugMessage ?? new List<string>()));
+				throw new DeviceException(result.UserMessage ?? EfstaSkResources.EfrDataExchangeError);
 			}
-			bool flag2 = result.ErrorCodeStr != null || result.UserMessage != null || result.DebugMessage != null;
-			if (flag2)
+			if (result.ErrorCodeStr != null || result.UserMessage != null || result.DebugMessage != null)
 			{
-				Log.Warn(string.Concat(new string[]
-				{
-					"Warning occured.",
-					Environment.NewLine,
-					string.Format("  ResultCode: {0}{1}", result.ResultCode, Environment.NewLine),
-					"  ErrorCode: ",
-					result.ErrorCodeStr,
-					Environment.NewLine,
-					"  UserMessage: ",
-					result.UserMessage,
-					Environment.NewLine,
-					"  DebugMessage:",
-					Environment.NewLine,
-					"    ",
-					string.Join<string>(Environment.NewLine + "    ", result.DebugMessage ?? new List<string>())
-				}));
+				Log.Warn("Warning occured." + Environment.NewLine +
+					$"  ResultCode: {result.ResultCode}{Environment.NewLine}" +
+					"  ErrorCode: " + result.ErrorCodeStr + Environment.NewLine +
+					"  UserMessage: " + result.UserMessage + Environment.NewLine +
+					"  DebugMessage:" + Environment.NewLine +
+					"    " + string.Join(Environment.NewLine + "    ", result.DebugMessage ?? new List<string>()));
 			}
 		}
 
@@ -218,19 +177,13 @@ namespace Brarovo.Front.Api.EfstaSk
 		/// </summary>
 		private static TResponse Call<TResponse>(object requestDto, Uri url, string httpMethod = "POST", [CallerMemberName] string callerName = null, int? timeout = null, bool logFullInfo = true)
 		{
-			Log.Info(string.Format("{0}.{1} {2} {3}", new object[]
-			{
-				"EfstaSkService",
-				callerName,
-				httpMethod,
-				url
-			}));
-			string text = JsonHelper.SerializeToJson(requestDto, logFullInfo);
+			Log.Info($"{nameof(EfstaSkService)}.{callerName} {httpMethod} {url}");
+			string requestJson = JsonHelper.SerializeToJson(requestDto, logFullInfo);
 			// Despite its name, PostRequest also builds GET requests; the body is written only for
 			// POST.
-			HttpWebRequest httpWebRequest = EfstaSkService.PostRequest(url, text, httpMethod, timeout, logFullInfo);
-			string text2 = EfstaSkService.GetResponse(httpWebRequest, logFullInfo);
-			return JsonHelper.DeserializeFromJson<TResponse>(text2, logFullInfo);
+			HttpWebRequest httpWebRequest = PostRequest(url, requestJson, httpMethod, timeout, logFullInfo);
+			string responseJson = GetResponse(httpWebRequest, logFullInfo);
+			return JsonHelper.DeserializeFromJson<TResponse>(responseJson, logFullInfo);
 		}
 
 		private static HttpWebRequest PostRequest(Uri url, string data, string httpMethod, int? timeoutInMilliseconds = null, bool logFullInfo = true)
@@ -241,19 +194,17 @@ namespace Brarovo.Front.Api.EfstaSk
 				httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 				httpWebRequest.Method = httpMethod;
 				// Without a timeout the framework default of HttpWebRequest applies.
-				bool flag = timeoutInMilliseconds != null;
-				if (flag)
+				if (timeoutInMilliseconds != null)
 				{
 					httpWebRequest.Timeout = timeoutInMilliseconds.Value;
 				}
-				bool flag2 = httpMethod == "POST";
-				if (flag2)
+				if (httpMethod == "POST")
 				{
 					httpWebRequest.ContentType = "application/json; encoding='utf-8'";
 					byte[] bytes = Encoding.UTF8.GetBytes(data);
 					// ContentLength must be the UTF-8 byte count, not the string length, or
 					// multi-byte text would be cut off.
-					httpWebRequest.ContentLength = (long)bytes.Length;
+					httpWebRequest.ContentLength = bytes.Length;
 					using (Stream requestStream = httpWebRequest.GetRequestStream())
 					{
 						requestStream.Write(bytes, 0, bytes.Length);
@@ -262,21 +213,14 @@ namespace Brarovo.Front.Api.EfstaSk
 			}
 			catch (Exception ex)
 			{
-				string text = "EfstaSkService.PostRequest.";
+				const string message = "EfstaSkService.PostRequest.";
 				if (logFullInfo)
 				{
-					Log.Error(text, ex);
+					Log.Error(message, ex);
 				}
 				else
 				{
-					Log.Error(string.Concat(new string[]
-					{
-						text,
-						" ",
-						ex.GetType().FullName,
-						": ",
-						ex.Message
-					}));
+					Log.Error(message + " " + ex.GetType().FullName + ": " + ex.Message);
 				}
 				throw;
 			}
@@ -285,59 +229,43 @@ namespace Brarovo.Front.Api.EfstaSk
 
 		private static string GetResponse(HttpWebRequest request, bool logFullInfo = true)
 		{
-			string text;
 			try
 			{
 				using (HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse())
 				{
-					text = EfstaSkService.GetResponse(httpWebResponse);
+					return GetResponse(httpWebResponse);
 				}
 			}
 			catch (WebException ex)
 			{
 				// An HTTP error status still carries a body, so it is logged and then read and
 				// returned as the normal response, letting the JSON result report the error.
-				bool flag = ex.Response != null;
-				string text2;
-				if (flag)
+				string message;
+				if (ex.Response != null)
 				{
-					HttpWebResponse httpWebResponse2 = (HttpWebResponse)ex.Response;
-					text2 = string.Format("{0}.{1}.", "EfstaSkService", "GetResponse") + " " + string.Format("{0}: {1}, ", "WebExceptionStatus", ex.Status) + string.Format("{0}: ({1}) {2}.", "HttpStatusCode", (int)httpWebResponse2.StatusCode, httpWebResponse2.StatusCode);
+					HttpWebResponse errorResponse = (HttpWebResponse)ex.Response;
+					message = $"{nameof(EfstaSkService)}.{nameof(GetResponse)}. {nameof(WebExceptionStatus)}: {ex.Status}, {nameof(HttpStatusCode)}: ({(int)errorResponse.StatusCode}) {errorResponse.StatusCode}.";
 					if (logFullInfo)
 					{
-						Log.Error(text2, ex);
+						Log.Error(message, ex);
 					}
 					else
 					{
-						Log.Error(string.Concat(new string[]
-						{
-							text2,
-							" ",
-							ex.GetType().FullName,
-							": ",
-							ex.Message
-						}));
+						Log.Error(message + " " + ex.GetType().FullName + ": " + ex.Message);
 					}
 					try
 					{
-						text = EfstaSkService.GetResponse(httpWebResponse2);
+						return GetResponse(errorResponse);
 					}
-					catch (Exception ex2)
+					catch (Exception readException)
 					{
-						bool flag2 = logFullInfo;
-						if (flag2)
+						if (logFullInfo)
 						{
-							Log.Error("EfstaSkService.GetResponse.", ex2);
+							Log.Error("EfstaSkService.GetResponse.", readException);
 						}
 						else
 						{
-							Log.Error(string.Concat(new string[]
-							{
-								"EfstaSkService.GetResponse. ",
-								ex2.GetType().FullName,
-								": ",
-								ex2.Message
-							}));
+							Log.Error("EfstaSkService.GetResponse. " + readException.GetType().FullName + ": " + readException.Message);
 						}
 						throw;
 					}
@@ -346,59 +274,42 @@ namespace Brarovo.Front.Api.EfstaSk
 				{
 					// With no response at all (connection or timeout) the WebException is
 					// rethrown.
-					text2 = string.Format("{0}.{1}.", "EfstaSkService", "GetResponse") + " " + string.Format("{0}: {1}.", "WebExceptionStatus", ex.Status);
+					message = $"{nameof(EfstaSkService)}.{nameof(GetResponse)}. {nameof(WebExceptionStatus)}: {ex.Status}.";
 					if (logFullInfo)
 					{
-						Log.Error(text2, ex);
+						Log.Error(message, ex);
 					}
 					else
 					{
-						Log.Error(string.Concat(new string[]
-						{
-							text2,
-							" ",
-							ex.GetType().FullName,
-							": ",
-							ex.Message
-						}));
+						Log.Error(message + " " + ex.GetType().FullName + ": " + ex.Message);
 					}
 					throw;
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				bool flag3 = logFullInfo;
-				if (flag3)
+				if (logFullInfo)
 				{
-					Log.Error("EfstaSkService.GetResponse.", ex3);
+					Log.Error("EfstaSkService.GetResponse.", ex);
 				}
 				else
 				{
-					Log.Error(string.Concat(new string[]
-					{
-						"EfstaSkService.GetResponse. ",
-						ex3.GetType().FullName,
-						": ",
-						ex3.Message
-					}));
+					Log.Error("EfstaSkService.GetResponse. " + ex.GetType().FullName + ": " + ex.Message);
 				}
 				throw;
 			}
-			return text;
 		}
 
 		private static string GetResponse(HttpWebResponse response)
 		{
-			string text;
 			using (Stream responseStream = response.GetResponseStream())
 			{
 				// StreamReader defaults to UTF-8 with byte order mark detection.
 				using (StreamReader streamReader = new StreamReader(responseStream))
 				{
-					text = streamReader.ReadToEnd();
+					return streamReader.ReadToEnd();
 				}
 			}
-			return text;
 		}
 	}
 }
