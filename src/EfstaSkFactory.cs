@@ -51,14 +51,13 @@ namespace Brarovo.Front.Api.EfstaSk
 		{
 			if (settings == null)
 			{
-				ArgumentNullException ex = new ArgumentNullException("settings");
-				throw ex;
+				throw new ArgumentNullException(nameof(settings));
 			}
 			Log.Info("EfstaSkFactory.Create");
 			// Each call replaces the static Register, so only the most recently created device is
 			// reachable through it.
-			EfstaSkFactory.Register = new EfstaSkCashRegister(deviceId, settings);
-			return EfstaSkFactory.Register;
+			Register = new EfstaSkCashRegister(deviceId, settings);
+			return Register;
 		}
 
 		public DeviceSettings DefaultDeviceSettings { get; } = SettingsHelpers.CreateDefault();

@@ -24,7 +24,7 @@ namespace Brarovo.Front.Api.EfstaSk
 		{
 			// Installs the shared context before any subscription is made so the callbacks posted
 			// through it use the same instance the plugin exposes statically.
-			SynchronizationContext.SetSynchronizationContext(EfstaSkPlugin.MainSynchronizationContext);
+			SynchronizationContext.SetSynchronizationContext(MainSynchronizationContext);
 			var hostTerminalSettings = PluginContext.Operations.GetHostTerminalSettings();
 			Thread.CurrentThread.CurrentUICulture = hostTerminalSettings.Culture;
 			Thread.CurrentThread.CurrentCulture = hostTerminalSettings.Culture;
@@ -32,7 +32,7 @@ namespace Brarovo.Front.Api.EfstaSk
 			CultureInfo.DefaultThreadCurrentCulture = hostTerminalSettings.Culture;
 			// The cache service must exist before any audit or configuration send, because both
 			// check it first to decide whether to queue.
-			subscriptions.Push(EfstaSkPlugin.CacheService = new CacheService());
+			subscriptions.Push(CacheService = new CacheService());
 			ConfigService.CheckVersions();
 			var efstaSkFactory = new EfstaSkFactory();
 			try
@@ -47,9 +47,9 @@ namespace Brarovo.Front.Api.EfstaSk
 				PluginContext.Shutdown(null);
 				return;
 			}
-			catch (PaymentSystemRegistrationException e2)
+			catch (PaymentSystemRegistrationException e)
 			{
-				Log.Warn("EfstaSkFactory wasn't registered. Reason: " + e2.Message);
+				Log.Warn("EfstaSkFactory wasn't registered. Reason: " + e.Message);
 				PluginContext.Shutdown(null);
 				return;
 			}
@@ -62,25 +62,15 @@ namespace Brarovo.Front.Api.EfstaSk
 			}));
 			// Scan turns each user change into a (previous, current) pair, so a switch logs off
 			// the old user before logging on the new one; null on either side is skipped.
-			subscriptions.Push(PluginContext.Notifications.CurrentUserChanged.Scan(default((IUser, IUser)), ((IUser, IUser) x, IUser currentUser) =>
-			{
-				IUser item = x.Item2;
-				return (item, currentUser);
-			}).Subscribe(((IUser, IUser) x) =>
+			subscriptions.Push(PluginContext.Notifications.CurrentUserChanged.Scan(default((IUser, IUser)), ((IUser, IUser) x, IUser currentUser) => (x.Item2, currentUser)).Subscribe(((IUser, IUser) x) =>
 			{
 				if (x.Item1 != null)
 				{
-					EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.UserLogout, x.Item1, new object[]
-					{
-						x.Item1.Name
-					});
+					EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.UserLogout, x.Item1, x.Item1.Name);
 				}
 				if (x.Item2 != null)
 				{
-					EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.UserLogon, x.Item2, new object[]
-					{
-						x.Item2.Name
-					});
+					EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.UserLogon, x.Item2, x.Item2.Name);
 				}
 			}));
 			// Only the main terminal subscribes as the synchronization server; every other
@@ -91,11 +81,11 @@ namespace Brarovo.Front.Api.EfstaSk
 				.Subscribe((Unit _) =>
 			{
 				EfstaSkService.Configure();
-				EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.RestaurantPropertiesChanged, null, Array.Empty<object>());
+				EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.RestaurantPropertiesChanged);
 			}));
 			subscriptions.Push(OrderHelpers.SubscribeOnOrderChanges());
 			// The start audit is sent before the first configuration push.
-			EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.PluginStarted, null, Array.Empty<object>());
+			EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.PluginStarted);
 			EfstaSkService.Configure();
 		}
 
@@ -103,9 +93,9 @@ namespace Brarovo.Front.Api.EfstaSk
 		{
 			// Subscriptions are disposed in reverse order of creation; remoting failures from the
 			// host are swallowed so the rest still get disposed.
-			while (this.subscriptions.Any<IDisposable>())
+			while (subscriptions.Any())
 			{
-				IDisposable disposable = this.subscriptions.Pop();
+				IDisposable disposable = subscriptions.Pop();
 				try
 				{
 					disposable.Dispose();
@@ -115,7 +105,7 @@ namespace Brarovo.Front.Api.EfstaSk
 				}
 			}
 			// The stop audit is sent only after all subscriptions are gone.
-			EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.PluginStopped, null, Array.Empty<object>());
+			EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.PluginStopped);
 		}
 
 		internal const int ModuleId = 21059301;
