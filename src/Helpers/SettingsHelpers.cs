@@ -42,10 +42,10 @@ namespace Brarovo.Front.Api.EfstaSk.Helpers
         /// </summary>
         public static CashRegisterSettings CreateDefault()
         {
-            var settings = new CashRegisterSettings
+            return new CashRegisterSettings
             {
-                FactoryCode = "EFSTA [SK]",
-                Description = "EFSTA [SK]",
+                FactoryCode = EfstaSkFactory.CodeName,
+                Description = EfstaSkFactory.CodeName,
                 Settings = new List<DeviceSetting>
                 {
                     DefaultHost,
@@ -53,7 +53,6 @@ namespace Brarovo.Front.Api.EfstaSk.Helpers
                 },
                 FiscalRegisterTaxItems = DefaultTaxItems,
             };
-            return settings;
         }
 
         public static string GetHost(this CashRegisterSettings settings)
@@ -84,7 +83,7 @@ namespace Brarovo.Front.Api.EfstaSk.Helpers
         /// </summary>
         private static List<FiscalRegisterTaxItem> GetDefaultTaxItem()
         {
-            var c = new List<FiscalRegisterTaxItem>();
+            var taxItems = new List<FiscalRegisterTaxItem>();
 
             foreach (var nameAndValue in EfstaSkCfg.Default.TaxCategory)
             {
@@ -92,12 +91,12 @@ namespace Brarovo.Front.Api.EfstaSk.Helpers
                 {
                     throw new Exception(EfstaSkResources.InvalidTaxConfig);
                 }
-                c.Add(new FiscalRegisterTaxItem(name, true, false, value, nameAndValue));
+                taxItems.Add(new FiscalRegisterTaxItem(name, true, false, value, nameAndValue));
             }
 
-            if (c.Count > 0)
+            if (taxItems.Count > 0)
             {
-                return c;
+                return taxItems;
             }
 
             throw new Exception(EfstaSkResources.InvalidTaxConfig);
