@@ -556,7 +556,7 @@ namespace Brarovo.Front.Api.EfstaSk
             if (!SessionNumber.HasValue)
                 return new CacheRegisterState();
 
-            return EfstaSkPlugin.DataStorage.CreateOrUpdateCaheRegisterState(SessionNumber.Value, deltaCache, deltaTotal);
+            return EfstaSkPlugin.DataStorage.CreateOrUpdateCacheRegisterState(SessionNumber.Value, deltaCache, deltaTotal);
         }
 
         private CashRegisterResult GetCashRegisterData(int? documentNumber = null, int? saleNumber = null)

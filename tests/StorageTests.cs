@@ -17,11 +17,11 @@ namespace EfstaSk.Tests
             var storage = new Storage();
             var orderId = Guid.NewGuid();
 
-            storage.CreateOrUpdateCaheRegisterState(1, 10.50m, 10.50m);
-            storage.CreateOrUpdateCaheRegisterState(1, -0.50m, 2.00m);
+            storage.CreateOrUpdateCacheRegisterState(1, 10.50m, 10.50m);
+            storage.CreateOrUpdateCacheRegisterState(1, -0.50m, 2.00m);
             Assert.Equal(10.00m, storage.GetCacheRegisterState(2).Cache);
             Assert.Equal(1, storage.GetCacheLastRegisterState().Session);
-            storage.CreateOrUpdateCaheRegisterState(2, 1.00m, 1.00m);
+            storage.CreateOrUpdateCacheRegisterState(2, 1.00m, 1.00m);
             storage.CreatePaymentTransaction(orderId, "{\"FN\":\"1\"}");
             storage.CreatePaymentTransaction(Guid.NewGuid(), "{\"FN\":\"2\"}");
             storage.CacheOperation(Factory.CreateAudit(AuditEvent.SyncStarted, null));
@@ -47,7 +47,7 @@ namespace EfstaSk.Tests
             reopened.RemoveCachedOperation(first.Index);
             Assert.Equal(CachedOperationType.Configuration, reopened.TryGetFirstCachedOperation().OperationType);
             Assert.Equal(0m, rebuilt.GetCacheLastRegisterState().Cache);
-            Assert.Equal(5.00m, rebuilt.CreateOrUpdateCaheRegisterState(3, 5.00m, 5.00m).Cache);
+            Assert.Equal(5.00m, rebuilt.CreateOrUpdateCacheRegisterState(3, 5.00m, 5.00m).Cache);
         }
     }
 }

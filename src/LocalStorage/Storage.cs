@@ -40,7 +40,7 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
             // The file must exist before the schema check below, because that check opens a
             // connection to it.
             CheckStorageFolder();
-            UpdateScript_SOP_185();
+            CreateCacheRegisterStateTableIfMissing();
             Log.Info("Db opened");
         }
 
@@ -48,7 +48,7 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
         /// Adds the CacheRegisterState table to databases created before the table was part of the
         /// model; an existing table is left untouched, so re-running is harmless.
         /// </summary>
-        private void UpdateScript_SOP_185()
+        private void CreateCacheRegisterStateTableIfMissing()
         {
             using (var context = GetDataContext())
             {
@@ -79,7 +79,7 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
         /// Adds the deltas to the stored totals of the session, creating the row when it is
         /// missing.
         /// </summary>
-        public CacheRegisterState CreateOrUpdateCaheRegisterState(int sessionNumber, decimal deltaCache, decimal deltaTotalIncome)
+        public CacheRegisterState CreateOrUpdateCacheRegisterState(int sessionNumber, decimal deltaCache, decimal deltaTotalIncome)
         {
             using (var context = GetDataContext())
                 return context.CreateOrUpdateRegisterState(sessionNumber, deltaCache, deltaTotalIncome);
@@ -169,10 +169,10 @@ namespace Brarovo.Front.Api.EfstaSk.LocalStorage
                 return;
             // Try to restore database if it wasn't found by the specified path.
             Directory.CreateDirectory(RootFolderName);
-            RecreateDatabaseAndTryRestoreDatabaseData();
+            RecreateDatabase();
         }
 
-        private void RecreateDatabaseAndTryRestoreDatabaseData()
+        private void RecreateDatabase()
         {
             Log.Info("Started restoring DB.");
 
