@@ -185,7 +185,7 @@ namespace Brarovo.Front.Api.EfstaSk
 
         #endregion Methods
 
-        #region ICashResgister members
+        #region ICashRegister members
 
         #region IDevice impl
 
@@ -338,19 +338,19 @@ namespace Brarovo.Front.Api.EfstaSk
             LogMethodInfo();
             CheckState();
 
-            ICafeSession visibleSession;
-            ICashRegisterInfo visibleCashRegister;
+            ICafeSession session;
+            ICashRegisterInfo cashRegister;
             // With no session given, the session is looked up through the device id in the
             // settings. That id must have a value; the lookup may find no open session.
             if (cafeSession == null)
             {
-                visibleCashRegister = PluginContext.Operations.GetCashRegisterInfoById(this.settings.DeviceId.Value);
-                visibleSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(visibleCashRegister);
+                cashRegister = PluginContext.Operations.GetCashRegisterInfoById(this.settings.DeviceId.Value);
+                session = PluginContext.Operations.TryGetCafeSessionByCashRegister(cashRegister);
             }
             else
             {
-                visibleSession = cafeSession;
-                visibleCashRegister = cafeSession.CashRegister;
+                session = cafeSession;
+                cashRegister = cafeSession.CashRegister;
             }
 
             Document document;
@@ -358,7 +358,7 @@ namespace Brarovo.Front.Api.EfstaSk
             {
                 // The report markup is fetched before the session is closed at the fiscal service,
                 // so a markup failure leaves the session open there.
-                document = PluginContext.Operations.GetReportMarkupById("Z_REPORT", visibleCashRegister);
+                document = PluginContext.Operations.GetReportMarkupById("Z_REPORT", cashRegister);
             }
             catch (Exception ex)
             {
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.EfstaSk
             EfstaSkService.CheckError(transaction.TraC.Result);
 
             EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.CafeSessionClosed, cashier,
-                visibleSession?.Number, visibleSession?.OpenTime.ToCustomString());
+                session?.Number, session?.OpenTime.ToCustomString());
 
             PrintDocument(PluginContext.Operations.GetReportPrinter(), document, cashier);
             return GetCashRegisterData();
@@ -401,7 +401,7 @@ namespace Brarovo.Front.Api.EfstaSk
 
                 // The fiscal transaction for the X report runs inside the same try block as the
                 // markup lookup. Its errors are therefore logged with the markup message as well.
-                var transaction = EfstaSkService.Register(EfstaSkProtocol.Factory.PrintCustomDocumentTransaction(cashier));
+                var transaction = EfstaSkService.Register(EfstaSkProtocol.Factory.CreateXReportTransaction(cashier));
                 EfstaSkService.CheckError(transaction.TraC.Result);
             }
             catch (Exception ex)
@@ -520,7 +520,7 @@ namespace Brarovo.Front.Api.EfstaSk
                 EfstaSkService.RegisterAudit(EfstaSkProtocol.AuditEvent.PrinterUnavailable, cashier);
         }
 
-        #endregion ICashResgister members
+        #endregion ICashRegister members
 
         /// <summary>
         /// Remoting exceptions raised while releasing resources are ignored. Other exceptions are
@@ -651,8 +651,7 @@ namespace Brarovo.Front.Api.EfstaSk
 
         private VerifierState GetCurrentState()
         {
-            var TotalIncomeSum = GetTotalIncomeSum();
-            return new VerifierState() { TotalIncomeSum = TotalIncomeSum };
+            return new VerifierState() { TotalIncomeSum = GetTotalIncomeSum() };
         }
 
         private static VerifierState GetStateBefore(IOperationDataContext operationDataContext)

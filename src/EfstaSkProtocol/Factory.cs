@@ -193,7 +193,7 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
                     EfstaSkResources.UnknownTaxRateFormat, product.TaxCategory));
             }
 
-            return taxInfo?.TaxId;
+            return taxInfo.TaxId;
         }
 
         private static List<PositionLine> GetPositionLines(BillTask billTask)
@@ -318,17 +318,17 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
         public static Transaction CreateRefundBill(IOrder order, string extOrderKey,
             BillTask billTask)
         {
-            var strOrderCreationINfo = PluginContext.Operations.TryGetOrderExternalDataByKey(order, extOrderKey);
+            var orderCreationInfo = PluginContext.Operations.TryGetOrderExternalDataByKey(order, extOrderKey);
             // The stored order data holds the original fiscal number that each refund line refers
             // to.
-            var fisData = JsonConvert.DeserializeObject<FiscalData>(strOrderCreationINfo);
+            var fiscalData = JsonConvert.DeserializeObject<FiscalData>(orderCreationInfo);
             var positions = GetPositionLines(billTask);
 
             // Each amount and quantity changes sign, so a negative discount line turns positive.
             positions.ForEach(p =>
             {
                 p.Amount = (-p.Amount?.FromMoneyStringToDecimal())?.ToMoneyString();
-                p.RefFiscalNumber = fisData.FiscalNumber;
+                p.RefFiscalNumber = fiscalData.FiscalNumber;
                 p.Quantity = (-p.Quantity?.FromMoneyStringToDecimal())?.ToQuantityString();
             });
 
@@ -348,7 +348,7 @@ namespace Brarovo.Front.Api.EfstaSk.EfstaSkProtocol
             return transaction;
         }
 
-        public static Transaction PrintCustomDocumentTransaction(IUser cashier)
+        public static Transaction CreateXReportTransaction(IUser cashier)
         {
             var transaction = new Transaction()
             {
