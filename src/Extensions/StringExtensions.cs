@@ -28,8 +28,7 @@ namespace Brarovo.Front.Api.EfstaSk.Extensions
             }
             name = split[0].Trim().ToUpper();
             // int.TryParse allows leading and trailing spaces, so the number part needs no Trim.
-            var success = int.TryParse(split[1], out tax);
-            return success;
+            return int.TryParse(split[1], out tax);
         }
     }
 }

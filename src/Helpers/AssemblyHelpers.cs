@@ -20,8 +20,7 @@ namespace Brarovo.Front.Api.EfstaSk.Helpers
         /// </summary>
         public static System.Version TryParseVersion(string source)
         {
-            System.Version version;
-            if (source != null && System.Version.TryParse(source, out version))
+            if (source != null && System.Version.TryParse(source, out var version))
             {
                 return version;
             }

@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.EfstaSk.Helpers
 
         private static void RethrowExceptionToMainThread(AggregateException aggregateException)
         {
-            if (aggregateException == default(AggregateException))
+            if (aggregateException == null)
                 return;
 
             // Capture keeps the original stack trace; the innermost exception is thrown rather
