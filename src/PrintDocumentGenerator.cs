@@ -179,7 +179,7 @@ namespace Brarovo.Front.Api.EfstaSk
             yield return new XElement("ct", string.Format(EfstaSkResources.TotalWithoutTax, RestaurantHelpers.GetCurrencySymbol()));
             // The net total is rebuilt by summing ExcludingTaxAmount over the tax array; with an
             // empty tax array the sum is zero.
-            yield return new XElement("ct", OrderHelpers.ToMoneyString(trac.TraC.SimpleReceipt.TaxArray.Sum(t => OrderHelpers.FromMoneyStringToDecimal(t.ExcludingTaxAmount))) ?? "");
+            yield return new XElement("ct", OrderHelpers.ToMoneyString(trac.TraC.SimpleReceipt.TaxArray.Sum(t => OrderHelpers.FromMoneyStringToDecimal(t.ExcludingTaxAmount))));
 
             // Modifier amounts are summed as decimals; a total of zero or less is labelled as a
             // discount, a positive total as an increase.
